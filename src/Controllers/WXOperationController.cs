@@ -1,0 +1,10 @@
+using System.Web.Http;
+using Newtonsoft.Json.Linq;
+using CydeDex.utility;
+
+namespace CydeDex.WebAPI.Controllers
+{
+    public class WXOperationController : ApiController
+    {
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Web.Script.Serialization;
+using System.Net.Http;
+using System.Text;
+using CydeDex.utility;
+using CydeDex.Model;
+
+namespace CydeDex.WebAPI
+{
+    public class HttpResponseExtension
+    {
+        public static HttpResponseMessage toJson(object obj)
+        {
+            String str;
+            if (obj is String || obj is Char)
+            {
+                str = obj.ToString();
+            }
+            else
+            {
+                JavaScriptSerializer Serializer = new JavaScriptSerializer();
+                str = Serializer.Serialize(obj);
+            }
+
+            HttpResponseMessage result = new HttpResponseMessage { Content = new StringContent(str, Encoding.GetEncoding("UTF-8"), "application/json") };
+
+            result.Headers.Add("Access-Control-Allow-Origin", "*");
+
+            return result;
+        }
+
+        public static HttpResponseMessage toJson(ResultMessage res)
+        {
+            JavaScriptSerializer Serializer = new JavaScriptSerializer();
+            String str = Serializer.Serialize(res);
+            HttpResponseMessage result = new HttpResponseMessage { Content = new StringContent(str, Encoding.GetEncoding("UTF-8"), "application/json") };
+            return result;
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using System.Web.Http;
+using System.Web.Http.Cors;
+using CydeDex.WebAPI.Common;
+using CydeDex.WebAPI.App_Start;
+using System.Web.Http.WebHost;
+
+namespace CydeDex.WebAPI
+{
+    public static class WebApiConfig
+    {
+        public static void Register(HttpConfiguration config)
+        {
+            // Web API 路由
+            config.MapHttpAttributeRoutes();
+
+            //针对跨域全局配置
+            config.EnableCors(new EnableCorsAttribute("*", "*", "*") { SupportsCredentials = true });
+
+            //注册全局token验证
+            config.Filters.Add(new MyTokenFilter());
+
+            //注册全局异常处理过滤器
+            config.Filters.Add(new WebApiExceptionFilterAttribute());
+
+            //注册action过滤器
+            config.Filters.Add(new ApiActionFilter());
+
+            config.Routes.MapHttpRoute(
+                name: "DefaultApi",
+                routeTemplate: "api/{controller}/{Action}/{id}",
+                defaults: new { id = RouteParameter.Optional }
+            );
+        }
+    }
+}
