@@ -5,13 +5,10 @@ using System.Web.SessionState;
 using System.Web.Http;
 using System.Timers;
 using CydeDex.Cache;
-using CydeDex.BLL.OrderPrintTicket;
 using System.Net.Sockets;
 using CydeDex.Model;
 using CydeDex.utility;
 using CydeDex.Sync;
-using CydeDex.BLL.PolymericService;
-using CydeDex.Model.CommonModel;
 using CydeDex.BLL;
 
 namespace CydeDex.WebAPI

@@ -4,15 +4,22 @@ using System.Net.Http;
 using System.Text;
 using CydeDex.utility;
 using CydeDex.Model;
+using CydeDex.WebAPI.Common;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace CydeDex.WebAPI
 {
-    public class HttpResponseExtension
+    public static class HttpResponseExtension
     {
-        public static HttpResponseMessage toJson(object obj)
+        public static HttpResponseMessage toJson(this object obj)
         {
             String str;
-            if (obj is String || obj is Char)
+            if (obj is JToken)
+            {
+                str = ((JToken)obj).ToString(Formatting.None);
+            }
+            else if (obj is String || obj is Char)
             {
                 str = obj.ToString();
             }
@@ -29,10 +36,10 @@ namespace CydeDex.WebAPI
             return result;
         }
 
-        public static HttpResponseMessage toJson(ResultMessage res)
+        public static HttpResponseMessage toJson(this ResultMessage res)
         {
             JavaScriptSerializer Serializer = new JavaScriptSerializer();
-            String str = Serializer.Serialize(res);
+            String str = res.Data is JToken ? JsonConvert.SerializeObject(res) : Serializer.Serialize(res);
             HttpResponseMessage result = new HttpResponseMessage { Content = new StringContent(str, Encoding.GetEncoding("UTF-8"), "application/json") };
             return result;
         }

@@ -9,6 +9,7 @@ using System.Web.Http;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using CydeDex.WebAPI.App_Start;
+using CydeDex.WebAPI.Common;
 
 namespace CydeDex.WebAPI.Controllers
 {

@@ -12,6 +12,7 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Script.Serialization;
 using CydeDex.WebAPI.App_Start;
+using CydeDex.WebAPI.Common;
 
 namespace CydeDex.WebAPI.Controllers
 {

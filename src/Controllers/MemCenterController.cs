@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System.Web.Http;
 using System.Net.Http;
-using CydeDex.WebAPI.Filter;
 using CydeDex.BLL;
 using CydeDex.Model;
 using CydeDex.utility;

@@ -7,18 +7,9 @@ using CydeDex.utility;
 using CydeDex.BLL;
 using System.Net.Http.Headers;
 using System.Drawing.Imaging;
-using CydeDex.BLL.Invoicing;
-using CydeDex.BLL.PromotionUsedForProductOrder.RuleItem;
-using CydeDex.BLL.Print;
-using CydeDex.Model.ViewModel.Print;
-using CydeDex.BLL.OrderPrintTicket;
 using System.Transactions;
-using CydeDex.Checks;
-using CydeDex.BLL.MemberRight;
 using System.Web.Script.Serialization;
-using CydeDex.BLL.PolymericService;
 using System.Net.Http.Formatting;
-using CydeDex.Model.CommonModel;
 using System.Web.SessionState;
 
 namespace CydeDex.WebAPI.Controllers

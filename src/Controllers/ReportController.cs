@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Web;
 using System.Web.Http;
 using CydeDex.Model;
+using CydeDex.utility;
 using Newtonsoft.Json.Linq;
 
 namespace CydeDex.WebAPI.Controllers

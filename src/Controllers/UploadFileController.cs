@@ -4,6 +4,7 @@ using CydeDex.BLL;
 using CydeDex.Sync;
 using CydeDex.utility;
 using CydeDex.WebAPI.App_Start;
+using CydeDex.WebAPI.Common;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -76,7 +77,7 @@ namespace CydeDex.WebAPI.Controllers
 
                 if (errmsg != null && errmsg != "")
                 {
-                    Log.Error(typeof(UploadFile), "上传图片到zol 出现错误:" + errmsg);
+                    Log.Error(typeof(UploadFileController), "上传图片到zol 出现错误:" + errmsg);
                 }
 
                 imgArr.Add(zolImgUrl);

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="CydeDex.WebAPI.Global" Language="C#" %>
