@@ -5,6 +5,7 @@ using System.Configuration;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CydeDex.Model;
@@ -129,14 +130,68 @@ namespace CydeDex.Sync
                 return string.Concat(sha1.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
         }
 
+        /// <summary>
+        /// 企业公众号的卡券列表，含每张卡券详情
+        /// </summary>
         public static string GetWxCards(string token)
         {
-            throw new NotImplementedException();
+            var u = TokenManage.GetUser(token);
+            if (u == null) return Result.Fail(StatusEnum.登录信息错误.GetEnumText());
+            string accessToken = GetAccessToken(u.CompanyCode);
+            var cards = new JArray();
+            for (int offset = 0, total = 1; offset < total; offset += 50)
+            {
+                var page = WxPost("/card/batchget?access_token=" + accessToken, new { offset, count = 50 });
+                total = page.GetValueExt("total_num", 0, false);
+                foreach (var cardId in page["card_id_list"] ?? new JArray())
+                    cards.Add(WxPost("/card/get?access_token=" + accessToken, new { card_id = (string)cardId })["card"]);
+            }
+            return Result.Ok(cards);
         }
 
+        /// <summary>
+        /// 微信支付统一下单（金额单位：分）：有OpenId时JSAPI返回支付参数，否则NATIVE返回code_url
+        /// </summary>
         public static JObject WechatPay(string openId, string companyCode, string orderCode, int amount, string clientIp, string goodsName, ref string tradeType)
         {
-            throw new NotImplementedException();
+            var company = Db.First("SELECT AppId, MchId, PayKey FROM Company WHERE CompanyCode=@companyCode", new { companyCode });
+            if (company == null) return JObject.Parse(Result.Fail("企业不存在"));
+            string appId = company.AppId, payKey = company.PayKey, mchId = company.MchId, nonce = Guid.NewGuid().ToString("N");
+            tradeType = string.IsNullOrEmpty(openId) ? "NATIVE" : "JSAPI";
+            Db.Execute("INSERT INTO PayOrder(OrderCode, CompanyCode, OpenId, Amount, GoodsName, TradeType) VALUES(@orderCode, @companyCode, @openId, @amount, @goodsName, @tradeType)",
+                new { orderCode, companyCode, openId, amount, goodsName, tradeType });
+            var fields = new Dictionary<string, string>
+            {
+                { "appid", appId }, { "mch_id", mchId }, { "nonce_str", nonce }, { "body", goodsName }, { "out_trade_no", orderCode },
+                { "total_fee", amount.ToString() }, { "spbill_create_ip", clientIp }, { "notify_url", ConfigurationManager.AppSettings["PayNotifyUrl"] },
+                { "trade_type", tradeType }, { "openid", openId }
+            };
+            fields["sign"] = PaySign(fields, payKey);
+            var xml = new XElement("xml", fields.Where(f => !string.IsNullOrEmpty(f.Value)).Select(f => new XElement(f.Key, f.Value)));
+            var reply = XElement.Parse(HttpHelper.Post(HttpHelper.Url("WeChatPayApi", "/unifiedorder"), xml.ToString(SaveOptions.DisableFormatting), "text/xml"));
+            string prepayId = (string)reply.Element("prepay_id");
+            if ((string)reply.Element("return_code") != "SUCCESS" || (string)reply.Element("result_code") != "SUCCESS")
+                return JObject.Parse(Result.Fail("微信统一下单失败：" + ((string)reply.Element("err_code_des") ?? (string)reply.Element("return_msg"))));
+            Db.Execute("UPDATE PayOrder SET PrepayId=@prepayId WHERE OrderCode=@orderCode", new { prepayId, orderCode });
+            if (tradeType == "NATIVE") return JObject.Parse(Result.Ok(new { code_url = (string)reply.Element("code_url") }));
+            var pay = new Dictionary<string, string>
+            {
+                { "appId", appId }, { "timeStamp", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString() }, { "nonceStr", nonce },
+                { "package", "prepay_id=" + prepayId }, { "signType", "MD5" }
+            };
+            pay["paySign"] = PaySign(pay, payKey);
+            return JObject.Parse(Result.Ok(pay));
+        }
+
+        /// <summary>
+        /// 微信支付签名：非空字段按名排序key=value&amp;...&amp;key=PayKey，MD5大写
+        /// </summary>
+        internal static string PaySign(IDictionary<string, string> fields, string payKey)
+        {
+            string text = string.Join("&", fields.Where(f => f.Key != "sign" && !string.IsNullOrEmpty(f.Value)).OrderBy(f => f.Key, StringComparer.Ordinal)
+                .Select(f => f.Key + "=" + f.Value)) + "&key=" + payKey;
+            using (var md5 = MD5.Create())
+                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("X2")));
         }
     }
 }
