@@ -15,6 +15,8 @@ import secrets
 import threading
 import time
 import urllib.parse
+import xml.etree.ElementTree as ET
+from email.parser import BytesParser
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 ROUTES = {}
@@ -68,7 +70,6 @@ def wx_token(req):
 
 
 # ---- WeChat official-account API: tickets, media, news, mass send, cards ----
-from email.parser import BytesParser
 
 
 def wx_route(path):
@@ -90,9 +91,10 @@ def wx_media(req, appid, kind):
     if not files or not image_type(files[0]):
         return {"errcode": 40005, "errmsg": "invalid file type"}
     media_id = new_id()
-    item = {"appid": appid, "kind": kind, "data": files[0], "url": f"http://mmbiz.qpic.cn/mmbiz/{media_id}/0"}
+    item = {"appid": appid, "kind": kind, "data": files[0], "url": f"http://{req.headers.get('Host')}/wx/media/{media_id}"}
     with LOCK:
         STATE.setdefault("media", {})[media_id] = item
+        ROUTES["/wx/media/" + media_id] = lambda r: (200, image_type(item["data"]), item["data"])
     return {"media_id": media_id, "url": item["url"]}
 
 
@@ -185,7 +187,6 @@ def wx_card_get(req, appid):
 
 
 # ---- WeChat pay ----
-import xml.etree.ElementTree as ET
 
 
 def pay_sign(fields, key):
@@ -259,7 +260,7 @@ def wx_ticket(req):
     appid, kind = wx_app(req), req.query.get("type", "")
     if appid is None:
         return WX_BAD_TOKEN
-    if kind not in ("jsapi", "wx_card"):
+    if kind != "jsapi":
         return {"errcode": 40097, "errmsg": "invalid args"}
     with LOCK:
         ticket = STATE.setdefault("tickets", {}).setdefault((appid, kind), new_id("tk"))

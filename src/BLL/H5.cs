@@ -37,17 +37,6 @@ namespace CydeDex.BLL
         }
 
         /// <summary>
-        /// 把子行按外键挂到父行的name字段
-        /// </summary>
-        private static JArray Attach(JArray parents, object children, string foreignKey, string name)
-        {
-            var rows = (JArray)Db.ToJson(children);
-            foreach (JObject parent in parents)
-                parent[name] = new JArray(rows.Where(r => (int)r[foreignKey] == (int)parent["Id"]));
-            return parents;
-        }
-
-        /// <summary>
         /// 会员主要信息（等级、积分、卡号），并写回会话
         /// </summary>
         public string MemberMainInfo(JObject jobjPara, string key)
@@ -264,12 +253,7 @@ namespace CydeDex.BLL
         /// </summary>
         public string MyRightsBag(JObject jobjPara)
         {
-            var param = new { member.CompanyCode, member.Id };
-            var bags = (JArray)Db.ToJson(Db.Query(@"SELECT mb.*, b.BagName FROM MemberRightsBag mb JOIN RightsBag b ON b.Id=mb.BagId
-                WHERE mb.CompanyCode=@CompanyCode AND mb.MemberId=@Id AND mb.State=1 ORDER BY mb.Id DESC", param));
-            var vouchers = Db.Query(@"SELECT v.*, i.ItemName, i.ItemType, i.Value FROM MemberVoucher v JOIN RightsBagItem i ON i.Id=v.ItemId
-                WHERE v.CompanyCode=@CompanyCode AND v.MemberId=@Id ORDER BY v.Id", param);
-            return Result.Ok(Attach(bags, vouchers, "MemberRightsBagId", "Vouchers"));
+            return Result.Ok(MemberRights.PaidBags(member.CompanyCode, member.Id));
         }
 
         /// <summary>
@@ -277,10 +261,7 @@ namespace CydeDex.BLL
         /// </summary>
         public string RightsBagList(JObject jobjPara)
         {
-            var param = new { member.CompanyCode };
-            var bags = (JArray)Db.ToJson(Db.Query("SELECT * FROM RightsBag WHERE CompanyCode=@CompanyCode AND State=1 ORDER BY Id DESC", param));
-            var items = Db.Query("SELECT i.* FROM RightsBagItem i JOIN RightsBag b ON b.Id=i.BagId WHERE b.CompanyCode=@CompanyCode AND b.State=1 ORDER BY i.Id", param);
-            return Result.Ok(Attach(bags, items, "BagId", "Items"));
+            return Result.Ok(MemberRights.BagsOnSale(member.CompanyCode));
         }
 
         /// <summary>
@@ -296,7 +277,7 @@ namespace CydeDex.BLL
             Db.Execute("INSERT INTO MemberRightsBag(CompanyCode,MemberId,BagId,OrderCode,Amount,State) VALUES(@CompanyCode,@Id,@bagId,@orderCode,@price,0)",
                 new { member.CompanyCode, member.Id, bagId, orderCode, price });
             string tradeType = "JSAPI";
-            return Result.Ok(SyncFrom.WechatPay(member.OpenId, member.CompanyCode, orderCode, (int)Math.Round(price * 100), Commons.GetIp, (string)bag.BagName, ref tradeType));
+            return SyncFrom.WechatPay(member.OpenId, member.CompanyCode, orderCode, (int)Math.Round(price * 100), Commons.GetIp, (string)bag.BagName, ref tradeType).ToString(Formatting.None);
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace CydeDex.BLL
         internal static string Scope(UserInfo u, string branchCol, string userCol)
         {
             if (u.DataRight == 2) return " AND " + userCol + "=@UserId";
-            if (u.DataRight == 1 || u.IsBranch == 1 && BLLFactory<CompanyExtendedConfig>.Instance.AccessControl(u.CompanyCode) == 1)
+            if (u.DataRight == 1 || BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) > 0)
                 return " AND " + branchCol + "=@BranchId";
             return "";
         }

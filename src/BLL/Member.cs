@@ -18,17 +18,9 @@ namespace CydeDex.BLL
     {
         private const string Scope = "m.CompanyCode=@cc AND (@branch=0 OR m.BranchId=@branch)";
 
-        /// <summary>
-        /// 数据范围：企业按分支机构控制时，分支机构用户只看本机构（0为全部）
-        /// </summary>
-        private static int Branch(UserInfo u)
-        {
-            return u.IsBranch == 1 && BLLFactory<CompanyExtendedConfig>.Instance.AccessControl(u.CompanyCode) == 1 ? u.BranchId : 0;
-        }
-
         private static dynamic FindMember(UserInfo u, int id)
         {
-            return Db.First("SELECT m.* FROM Member m WHERE m.Id=@id AND " + Scope, new { id, cc = u.CompanyCode, branch = Branch(u) });
+            return Db.First("SELECT m.* FROM Member m WHERE m.Id=@id AND " + Scope, new { id, cc = u.CompanyCode, branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) });
         }
 
         private static bool PhoneTaken(string cc, string phone, int id = 0)
@@ -179,7 +171,7 @@ namespace CydeDex.BLL
         {
             return Result.Ok((object)Db.First(@"SELECT COUNT(*) AS Total, COUNT(CASE WHEN m.DateAdded>=CURDATE() THEN 1 END) AS NewToday,
                 COUNT(CASE WHEN m.DateAdded>=DATE_FORMAT(CURDATE(),'%Y-%m-01') THEN 1 END) AS NewThisMonth, CAST(IFNULL(SUM(m.Points),0) AS SIGNED) AS Points
-                FROM Member m WHERE " + Scope, new { cc = u.CompanyCode, branch = Branch(u) }));
+                FROM Member m WHERE " + Scope, new { cc = u.CompanyCode, branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) }));
         }
 
         /// <summary>
@@ -187,7 +179,7 @@ namespace CydeDex.BLL
         /// </summary>
         public string MemberIndexChartData(UserInfo u, JObject jobjPara)
         {
-            int days = jobjPara.GetValueExt("Days", 7, false), branch = Branch(u);
+            int days = jobjPara.GetValueExt("Days", 7, false), branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u);
             var list = new List<object>();
             using (var conn = Db.Open())
                 for (DateTime day = DateTime.Today.AddDays(1 - days); day <= DateTime.Today; day = day.AddDays(1))
@@ -262,7 +254,7 @@ namespace CydeDex.BLL
         {
             int id = jobjPara.GetValueExt("MemberId", 0, true);
             var member = Db.First(@"SELECT m.*, l.LevelName, s.NickName AS SalerName, k.NickName AS KFName FROM Member m LEFT JOIN MemberLevel l ON l.Id=m.LevelId
-                LEFT JOIN SysUser s ON s.Id=m.SalerId LEFT JOIN SysUser k ON k.Id=m.KFId WHERE m.Id=@id AND " + Scope, new { id, cc = u.CompanyCode, branch = Branch(u) });
+                LEFT JOIN SysUser s ON s.Id=m.SalerId LEFT JOIN SysUser k ON k.Id=m.KFId WHERE m.Id=@id AND " + Scope, new { id, cc = u.CompanyCode, branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) });
             if (member == null) return Result.Fail("会员不存在");
             var data = (JObject)Db.ToJson(member);
             data["Tags"] = Db.ToJson(Db.Query("SELECT t.Id, t.TagName FROM MemberTag mt JOIN Tag t ON t.Id=mt.TagId WHERE mt.MemberId=@id ORDER BY t.Id", new { id }));
@@ -272,7 +264,7 @@ namespace CydeDex.BLL
         private static string History(UserInfo u, JObject p, string table, string orderBy, string where = "")
         {
             return Result.Ok(Db.Page("h.*", "FROM " + table + " h JOIN Member m ON m.Id=h.MemberId WHERE h.MemberId=@id AND " + Scope + where, orderBy,
-                new { id = p.GetValueExt("MemberId", 0, true), cc = u.CompanyCode, branch = Branch(u) }, p));
+                new { id = p.GetValueExt("MemberId", 0, true), cc = u.CompanyCode, branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) }, p));
         }
 
         /// <summary>
@@ -361,7 +353,7 @@ namespace CydeDex.BLL
         public string MemberTagUsers(UserInfo u, JObject jobjPara)
         {
             return Result.Ok(Db.Page("m.Id, m.CardNo, m.Name, m.Phone, m.Sex", "FROM MemberTag mt JOIN Member m ON m.Id=mt.MemberId WHERE mt.TagId=@tagId AND " + Scope, "m.Id DESC",
-                new { tagId = jobjPara.GetValueExt("TagId", 0, true), cc = u.CompanyCode, branch = Branch(u) }, jobjPara));
+                new { tagId = jobjPara.GetValueExt("TagId", 0, true), cc = u.CompanyCode, branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) }, jobjPara));
         }
 
         /// <summary>
@@ -370,7 +362,7 @@ namespace CydeDex.BLL
         public string MemberSetTags(UserInfo u, JObject jobjPara)
         {
             return Result.Ok(Db.Execute("INSERT IGNORE INTO MemberTag(MemberId,TagId) SELECT m.Id, t.Id FROM Member m JOIN Tag t ON t.CompanyCode=m.CompanyCode WHERE m.Id IN @memberIds AND t.Id IN @tagIds AND " + Scope,
-                new { memberIds = jobjPara.GetValueExt<int[]>("MemberIds", null, true), tagIds = jobjPara.GetValueExt<int[]>("TagIds", null, true), cc = u.CompanyCode, branch = Branch(u) }));
+                new { memberIds = jobjPara.GetValueExt<int[]>("MemberIds", null, true), tagIds = jobjPara.GetValueExt<int[]>("TagIds", null, true), cc = u.CompanyCode, branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) }));
         }
 
         /// <summary>
@@ -436,7 +428,7 @@ namespace CydeDex.BLL
         /// </summary>
         public string GetSalerList(UserInfo u)
         {
-            return Result.Ok(Db.Query("SELECT Id, UserName, NickName, Phone, BranchId FROM SysUser WHERE CompanyCode=@cc AND (@branch=0 OR BranchId=@branch) ORDER BY Id", new { cc = u.CompanyCode, branch = Branch(u) }));
+            return Result.Ok(Db.Query("SELECT Id, UserName, NickName, Phone, BranchId FROM SysUser WHERE CompanyCode=@cc AND (@branch=0 OR BranchId=@branch) ORDER BY Id", new { cc = u.CompanyCode, branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) }));
         }
 
         /// <summary>
@@ -447,7 +439,7 @@ namespace CydeDex.BLL
             int kfId = jobjPara.GetValueExt("KFId", 0, true);
             if (Db.Scalar<int>("SELECT COUNT(*) FROM SysUser WHERE Id=@kfId AND CompanyCode=@cc", new { kfId, cc = u.CompanyCode }) == 0) return Result.Fail("客服不是本企业员工");
             return Result.Ok(Db.Execute("UPDATE Member m SET m.KFId=@kfId WHERE m.Id IN @memberIds AND " + Scope,
-                new { kfId, memberIds = jobjPara.GetValueExt<int[]>("MemberIds", null, true), cc = u.CompanyCode, branch = Branch(u) }));
+                new { kfId, memberIds = jobjPara.GetValueExt<int[]>("MemberIds", null, true), cc = u.CompanyCode, branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) }));
         }
 
         /// <summary>
@@ -464,7 +456,7 @@ namespace CydeDex.BLL
         public string MemberPointExchange(UserInfo u, JObject jobjPara)
         {
             int memberId = jobjPara.GetValueExt("MemberId", 0, true), presentId = jobjPara.GetValueExt("PresentId", 0, true), quantity = jobjPara.GetValueExt("Quantity", 1, false);
-            int orderId = 0, balance = 0, branch = Branch(u);
+            int orderId = 0, balance = 0, branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u);
             string cc = u.CompanyCode;
             string error = Db.Tran((conn, tran) =>
             {

@@ -90,9 +90,17 @@ namespace CydeDex.BLL
         /// </summary>
         public string GetAllServices(UserInfo u, JObject jobjPara)
         {
-            var bags = Db.Query("SELECT * FROM RightsBag WHERE CompanyCode=@CompanyCode AND State=1 ORDER BY Id DESC", new { u.CompanyCode });
-            var items = Db.Query("SELECT i.* FROM RightsBagItem i JOIN RightsBag b ON b.Id=i.BagId WHERE b.CompanyCode=@CompanyCode AND b.State=1 ORDER BY i.Id", new { u.CompanyCode });
-            return Result.Ok(Nest(bags, "Items", items, "BagId"));
+            return Result.Ok(BagsOnSale(u.CompanyCode));
+        }
+
+        /// <summary>
+        /// 企业在售的权益包及其权益项
+        /// </summary>
+        internal static JArray BagsOnSale(string companyCode)
+        {
+            var bags = Db.Query("SELECT * FROM RightsBag WHERE CompanyCode=@companyCode AND State=1 ORDER BY Id DESC", new { companyCode });
+            var items = Db.Query("SELECT i.* FROM RightsBagItem i JOIN RightsBag b ON b.Id=i.BagId WHERE b.CompanyCode=@companyCode AND b.State=1 ORDER BY i.Id", new { companyCode });
+            return Nest(bags, "Items", items, "BagId");
         }
 
         /// <summary>
@@ -110,12 +118,20 @@ namespace CydeDex.BLL
         /// </summary>
         public string MyRightsBag(UserInfo u, JObject jobjPara)
         {
-            var prm = new { u.CompanyCode, MemberId = jobjPara.GetValueExt("MemberId", 0, true) };
+            return Result.Ok(PaidBags(u.CompanyCode, jobjPara.GetValueExt("MemberId", 0, true)));
+        }
+
+        /// <summary>
+        /// 会员已支付的权益包及其权益券
+        /// </summary>
+        internal static JArray PaidBags(string companyCode, int memberId)
+        {
+            var prm = new { CompanyCode = companyCode, MemberId = memberId };
             var bags = Db.Query(@"SELECT mb.*, b.BagName FROM MemberRightsBag mb JOIN RightsBag b ON b.Id=mb.BagId
                 WHERE mb.CompanyCode=@CompanyCode AND mb.MemberId=@MemberId AND mb.State=1 ORDER BY mb.Id DESC", prm);
             var vouchers = Db.Query(@"SELECT v.*, i.ItemName, i.ItemType, i.Value FROM MemberVoucher v LEFT JOIN RightsBagItem i ON i.Id=v.ItemId
                 WHERE v.CompanyCode=@CompanyCode AND v.MemberId=@MemberId ORDER BY v.Id", prm);
-            return Result.Ok(Nest(bags, "Vouchers", vouchers, "MemberRightsBagId"));
+            return Nest(bags, "Vouchers", vouchers, "MemberRightsBagId");
         }
 
         /// <summary>
@@ -356,7 +372,7 @@ namespace CydeDex.BLL
             {
                 u.CompanyCode, Keyword = keyword, Like = "%" + keyword + "%", BagId = p.GetValueExt("BagId", 0, false),
                 BeginDate = p.GetValueExt<DateTime?>("BeginDate", null, false), EndDate = p.GetValueExt<DateTime?>("EndDate", null, false),
-                BranchId = u.IsBranch == 1 && BLLFactory<CompanyExtendedConfig>.Instance.AccessControl(u.CompanyCode) == 1 ? u.BranchId : 0
+                BranchId = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u)
             };
         }
 

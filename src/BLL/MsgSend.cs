@@ -114,7 +114,7 @@ namespace CydeDex.BLL
         /// </summary>
         public string SearchCondition(UserInfo u)
         {
-            bool own = u.IsBranch == 1 && BLLFactory<CompanyExtendedConfig>.Instance.AccessControl(u.CompanyCode) == 1;
+            bool own = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) > 0;
             var param = new { u.CompanyCode, u.BranchId, own };
             return Result.Ok(new
             {

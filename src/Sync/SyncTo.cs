@@ -144,7 +144,7 @@ namespace CydeDex.Sync
         /// </summary>
         public static string PSIGetAppIndexData(UserInfo u)
         {
-            int branchId = u.IsBranch == 1 && BLLFactory<CompanyExtendedConfig>.Instance.AccessControl(u.CompanyCode) == 1 ? u.BranchId : 0;
+            int branchId = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u);
             string scope = " WHERE CompanyCode=@cc AND (@branchId=0 OR BranchId=@branchId)";
             return Result.Ok(Db.First(@"SELECT (SELECT COUNT(*) FROM Member" + scope + @" AND DateAdded>=CURDATE()) AS NewMembers,
                 (SELECT COUNT(*) FROM MemberOrder" + scope + @" AND DateAdded>=CURDATE() AND ReturnOf IS NULL) AS Orders,

@@ -109,7 +109,7 @@ public class H5Tests
         Assert.Equal("洗车", D("RightsBagList")[0]["Items"][0]["ItemName"] + "");
         Assert.Equal($"{vc} 1 {vc}", $"{D("MyRightsBag1")[0]["Vouchers"][0]["VoucherCode"]} {D("MyVouchers", new { State = 0 })["Total"]} {D("RightsBagQRCode", new { VoucherId = mine })["VoucherCode"]}");
         Assert.Equal(0, R("RightsBagQRCode", new { VoucherId = others }));
-        Assert.Equal(1, R("MemberRightsBagPay", new { BagId = bag }));
+        Assert.StartsWith("weixin://", (string)D("MemberRightsBagPay", new { BagId = bag })["code_url"]);
         Assert.Equal(1, Site.Int("SELECT COUNT(*) FROM MemberRightsBag WHERE MemberId=@p0 AND State=0 AND Amount=9.9", m));
     }
 

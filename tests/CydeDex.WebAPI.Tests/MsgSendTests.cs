@@ -61,7 +61,7 @@ public class MsgSendTests
         var c = new Company();
         var local = (string)UploadTests.Upload("UploadMpImage", c.Token, ("a.png", UploadTests.Png))["Data"]["LocalUrl"];
         var data = c.Call("MsgSend/ArticleMaterialAdd", new { ImageUrl = "http://127.0.0.1:8080" + local })["Data"];
-        Assert.StartsWith("http://mmbiz.qpic.cn/", (string)data["url"]);
+        Assert.Equal(UploadTests.Png, Site.Http.GetByteArrayAsync((string)data["url"]).Result);
         Assert.Equal(1, (int)c.Call("MsgSend/AddMpNews", News((string)data["media_id"]))["ResponseID"]);
     }
 

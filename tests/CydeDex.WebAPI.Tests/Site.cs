@@ -12,7 +12,7 @@ public static class Site
     static readonly Lazy<ConnectionMultiplexer> redis = new(() => ConnectionMultiplexer.Connect("127.0.0.1:6379"));
     public static IDatabase Redis => redis.Value.GetDatabase();
 
-    public static JsonNode Post(string action, object body) => Send(new HttpRequestMessage(HttpMethod.Post, action) { Content = JsonContent.Create(body) });
+    public static JsonNode Post(string action, object body) => Send(new HttpRequestMessage(HttpMethod.Post, action) { Content = JsonContent.Create(body, options: new()) });
 
     public static JsonNode Send(HttpRequestMessage request)
     {

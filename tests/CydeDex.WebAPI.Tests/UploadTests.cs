@@ -43,7 +43,7 @@ public class UploadTests
     public void UploadMpImage_GoesToWeChatAndKeepsALocalCopy()
     {
         var data = Upload("UploadMpImage", new Company().Token, ("a.png", Png))["Data"];
-        Assert.StartsWith("http://mmbiz.qpic.cn/", (string)data["url"]);
+        Assert.Equal(Png, Site.Http.GetByteArrayAsync((string)data["url"]).Result);
         Assert.Equal(Png, Get((string)data["LocalUrl"]));
     }
 
