@@ -95,6 +95,8 @@ public class H5Tests
         JsonNode t = D("GetIMToken"), t1 = D("GetIMToken1");
         Assert.StartsWith("im", (string)t["Token"]);
         Assert.Equal($"M{m} {t["Token"]} U{c.User2Id}", $"{t["ImUserId"]} {t1["Token"]} {t1["KFImUserId"]}");
+        Site.Sql("INSERT INTO ImMsgRecord(CompanyCode,MemberId,SalerId,FromUserId,ToUserId,Content,MsgTime) VALUES(@p0,@p1,@p2,'U1','M1','您好',NOW())", c.Code, m, c.User2Id);
+        Assert.Equal("您好", (string)D("ImMsgRecord4H5")[0]["Content"]);
     }
 
     [Fact]
