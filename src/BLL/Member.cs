@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Dapper;
+using MySqlConnector;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NPOI.HSSF.UserModel;
@@ -21,6 +22,23 @@ namespace CydeDex.BLL
         private static dynamic FindMember(UserInfo u, int id)
         {
             return Db.First("SELECT m.* FROM Member m WHERE m.Id=@id AND " + Scope, new { id, cc = u.CompanyCode, branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) });
+        }
+
+        /// <summary>
+        /// 在事务中变动会员积分和累计消费，写积分明细，有消费时按累计消费升级，返回积分余额
+        /// </summary>
+        internal static int AddPoints(MySqlConnection conn, MySqlTransaction tran, string cc, int memberId, int points, decimal amount, string remark)
+        {
+            conn.Execute("UPDATE Member SET Points=Points+@points, TotalAmount=TotalAmount+@amount WHERE Id=@memberId", new { points, amount, memberId }, tran);
+            int balance = conn.ExecuteScalar<int>("SELECT Points FROM Member WHERE Id=@memberId", new { memberId }, tran);
+            if (points != 0)
+                conn.Execute("INSERT INTO PointsHistory(CompanyCode, MemberId, Points, Balance, Remark) VALUES(@cc, @memberId, @points, @balance, @remark)",
+                    new { cc, memberId, points, balance, remark }, tran);
+            if (amount > 0)
+                conn.Execute(@"UPDATE Member m SET LevelId=COALESCE((SELECT l.Id FROM MemberLevel l WHERE l.CompanyCode=m.CompanyCode AND l.MinAmount<=m.TotalAmount
+                    AND l.MinAmount>COALESCE((SELECT c.MinAmount FROM MemberLevel c WHERE c.Id=m.LevelId), -1) ORDER BY l.MinAmount DESC LIMIT 1), m.LevelId)
+                    WHERE m.Id=@memberId", new { memberId }, tran);
+            return balance;
         }
 
         private static bool PhoneTaken(string cc, string phone, int id = 0)
@@ -466,10 +484,7 @@ namespace CydeDex.BLL
                 int points = (int)present.Points * quantity;
                 if ((int)member.Points < points) return "积分不足";
                 if ((int)present.Stock < quantity) return "库存不足";
-                balance = (int)member.Points - points;
-                conn.Execute("UPDATE Member SET Points=@balance WHERE Id=@memberId", new { balance, memberId }, tran);
-                conn.Execute("INSERT INTO PointsHistory(CompanyCode,MemberId,Points,Balance,Remark) VALUES(@cc,@memberId,@points,@balance,@remark)",
-                    new { cc, memberId, points = -points, balance, remark = "兑换" + (string)present.PresentName + "×" + quantity }, tran);
+                balance = AddPoints(conn, tran, cc, memberId, -points, 0, "兑换" + (string)present.PresentName + "×" + quantity);
                 conn.Execute("UPDATE Present SET Stock=Stock-@quantity WHERE Id=@presentId", new { quantity, presentId }, tran);
                 orderId = conn.ExecuteScalar<int>("INSERT INTO PresentOrder(CompanyCode,MemberId,PresentId,Quantity,Points,OrderCode,UserId) VALUES(@cc,@memberId,@presentId,@quantity,@points,@orderCode,@userId);SELECT LAST_INSERT_ID();",
                     new { cc, memberId, presentId, quantity, points, orderCode = FileHelper.NewCode("PO"), userId = u.Id }, tran);

@@ -145,14 +145,8 @@ namespace CydeDex.BLL
                 Remark = jobjPara.GetValueExt("Remark", "积分调整", false, true, "")
             };
             if (Db.Scalar<int>("SELECT COUNT(*) FROM Member WHERE Id=@MemberId AND CompanyCode=@CompanyCode", prm) == 0) return Result.Fail("会员不存在");
-            int? balance = Db.Tran((conn, tran) =>
-            {
-                if (conn.Execute("UPDATE Member SET Points=Points+@Points WHERE Id=@MemberId AND Points+@Points>=0", prm, tran) == 0) return (int?)null;
-                int b = conn.ExecuteScalar<int>("SELECT Points FROM Member WHERE Id=@MemberId", prm, tran);
-                conn.Execute("INSERT INTO PointsHistory(CompanyCode,MemberId,Points,Balance,Remark) VALUES(@CompanyCode,@MemberId,@Points,@b,@Remark)",
-                    new { prm.CompanyCode, prm.MemberId, prm.Points, b, prm.Remark }, tran);
-                return b;
-            });
+            int? balance = Db.Tran((conn, tran) => conn.ExecuteScalar<int>("SELECT Points FROM Member WHERE Id=@MemberId FOR UPDATE", prm, tran) + prm.Points < 0 ? (int?)null
+                : Member.AddPoints(conn, tran, prm.CompanyCode, prm.MemberId, prm.Points, 0, prm.Remark));
             return balance == null ? Result.Fail("积分不足，调整后余额不能小于0") : Result.Ok(balance);
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Dapper;
-using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using CydeDex.BLL;
 using CydeDex.Model;
@@ -94,23 +93,9 @@ namespace CydeDex.Sync
                 conn.Execute(@"INSERT INTO MemberOrder(CompanyCode, MemberId, OrderCode, Amount, Points, BranchId, Goods)
                     VALUES(@cc, @memberId, @orderCode, @amount, @points, @branchId, @goods)",
                     new { cc, memberId, orderCode, amount, points, branchId = jobjPara.GetValueExt("BranchId", 0, false), goods = jobjPara["Goods"]?.ToString() }, tran);
-                return AddPoints(conn, tran, cc, memberId.Value, points, amount, "消费送积分 " + orderCode);
+                return BLL.Member.AddPoints(conn, tran, cc, memberId.Value, points, amount, "消费送积分 " + orderCode);
             });
             return Result.Ok(new { Points = points, Balance = balance });
-        }
-
-        private static int AddPoints(MySqlConnection conn, MySqlTransaction tran, string cc, int memberId, int points, decimal amount, string remark)
-        {
-            conn.Execute("UPDATE Member SET Points=Points+@points, TotalAmount=TotalAmount+@amount WHERE Id=@memberId", new { points, amount, memberId }, tran);
-            int balance = conn.ExecuteScalar<int>("SELECT Points FROM Member WHERE Id=@memberId", new { memberId }, tran);
-            if (points != 0)
-                conn.Execute("INSERT INTO PointsHistory(CompanyCode, MemberId, Points, Balance, Remark) VALUES(@cc, @memberId, @points, @balance, @remark)",
-                    new { cc, memberId, points, balance, remark }, tran);
-            if (amount > 0)
-                conn.Execute(@"UPDATE Member m SET LevelId=COALESCE((SELECT l.Id FROM MemberLevel l WHERE l.CompanyCode=m.CompanyCode AND l.MinAmount<=m.TotalAmount
-                    AND l.MinAmount>COALESCE((SELECT c.MinAmount FROM MemberLevel c WHERE c.Id=m.LevelId), -1) ORDER BY l.MinAmount DESC LIMIT 1), m.LevelId)
-                    WHERE m.Id=@memberId", new { memberId }, tran);
-            return balance;
         }
 
         /// <summary>
@@ -134,7 +119,7 @@ namespace CydeDex.Sync
                 conn.Execute(@"INSERT INTO MemberOrder(CompanyCode, MemberId, OrderCode, Amount, Points, BranchId, ReturnOf, Goods)
                     VALUES(@cc, @memberId, @returnCode, @amount, @points, @branchId, @orderCode, @goods)",
                     new { cc, memberId, returnCode, amount = -amount, points = -points, branchId, orderCode, goods = jobjPara["Goods"]?.ToString() }, tran);
-                return AddPoints(conn, tran, cc, memberId, -points, -amount, "退货扣回积分 " + returnCode);
+                return BLL.Member.AddPoints(conn, tran, cc, memberId, -points, -amount, "退货扣回积分 " + returnCode);
             });
             return Result.Ok(new { Points = -points, Balance = balance });
         }
