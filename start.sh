@@ -29,7 +29,7 @@ if [ -z "$(mysql -N cydedex -e 'SHOW TABLES')" ]; then
 fi
 
 # Redis
-redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --daemonize yes >/dev/null
+redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --dir "$RUN" --daemonize yes >/dev/null
 
 # the outside servers' stand-in (apps and keys match Web.config and the test fixture)
 [ -f "$RUN/outside.pid" ] && kill "$(cat "$RUN/outside.pid")" 2>/dev/null || true

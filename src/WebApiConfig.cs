@@ -25,6 +25,9 @@ namespace CydeDex.WebAPI
             //注册action过滤器
             config.Filters.Add(new ApiActionFilter());
 
+            //微信支付通知的XML正文读为JObject
+            config.Formatters.Insert(0, new WxPayXmlFormatter());
+
             config.Routes.MapHttpRoute(
                 name: "DefaultApi",
                 routeTemplate: "api/{controller}/{Action}/{id}",

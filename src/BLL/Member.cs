@@ -19,7 +19,7 @@ namespace CydeDex.BLL
     {
         private const string Scope = "m.CompanyCode=@cc AND (@branch=0 OR m.BranchId=@branch)";
 
-        private static dynamic FindMember(UserInfo u, int id)
+        internal static dynamic FindMember(UserInfo u, int id)
         {
             return Db.First("SELECT m.* FROM Member m WHERE m.Id=@id AND " + Scope, new { id, cc = u.CompanyCode, branch = BLLFactory<CompanyExtendedConfig>.Instance.BranchScope(u) });
         }

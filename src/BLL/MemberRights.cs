@@ -118,7 +118,9 @@ namespace CydeDex.BLL
         /// </summary>
         public string MyRightsBag(UserInfo u, JObject jobjPara)
         {
-            return Result.Ok(PaidBags(u.CompanyCode, jobjPara.GetValueExt("MemberId", 0, true)));
+            int memberId = jobjPara.GetValueExt("MemberId", 0, true);
+            if (Member.FindMember(u, memberId) == null) return Result.Fail("会员不存在");
+            return Result.Ok(PaidBags(u.CompanyCode, memberId));
         }
 
         /// <summary>
@@ -144,7 +146,7 @@ namespace CydeDex.BLL
                 u.CompanyCode, MemberId = jobjPara.GetValueExt("MemberId", 0, true), Points = jobjPara.GetValueExt("Points", 0, true, "调整积分不能为空"),
                 Remark = jobjPara.GetValueExt("Remark", "积分调整", false, true, "")
             };
-            if (Db.Scalar<int>("SELECT COUNT(*) FROM Member WHERE Id=@MemberId AND CompanyCode=@CompanyCode", prm) == 0) return Result.Fail("会员不存在");
+            if (Member.FindMember(u, prm.MemberId) == null) return Result.Fail("会员不存在");
             int? balance = Db.Tran((conn, tran) => conn.ExecuteScalar<int>("SELECT Points FROM Member WHERE Id=@MemberId FOR UPDATE", prm, tran) + prm.Points < 0 ? (int?)null
                 : Member.AddPoints(conn, tran, prm.CompanyCode, prm.MemberId, prm.Points, 0, prm.Remark));
             return balance == null ? Result.Fail("积分不足，调整后余额不能小于0") : Result.Ok(balance);
@@ -225,7 +227,7 @@ namespace CydeDex.BLL
         public string RightsBagBuy(UserInfo u, JObject jobjPara)
         {
             var prm = new { u.CompanyCode, MemberId = jobjPara.GetValueExt("MemberId", 0, true), BagId = jobjPara.GetValueExt("BagId", 0, true), OrderCode = FileHelper.NewCode("RB") };
-            if (Db.Scalar<int>("SELECT COUNT(*) FROM Member WHERE Id=@MemberId AND CompanyCode=@CompanyCode", prm) == 0) return Result.Fail("会员不存在");
+            if (Member.FindMember(u, prm.MemberId) == null) return Result.Fail("会员不存在");
             var bag = Db.First("SELECT Price FROM RightsBag WHERE Id=@BagId AND CompanyCode=@CompanyCode AND State=1", prm);
             if (bag == null) return Result.Fail("权益包不存在或未上架");
             int id = Db.Insert(@"INSERT INTO MemberRightsBag(CompanyCode,MemberId,BagId,OrderCode,Amount,State)

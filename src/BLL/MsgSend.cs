@@ -102,7 +102,16 @@ namespace CydeDex.BLL
             {
                 if ((string)row["Status"] != "SENDING") continue;
                 accessToken = accessToken ?? SyncFrom.GetAccessToken(companyCode);
-                string status = SyncFrom.WxPost("/cgi-bin/message/mass/get?access_token=" + accessToken, new { msg_id = (string)row["MsgId"] }).GetValueExt("msg_status");
+                string status;
+                try
+                {
+                    status = SyncFrom.WxPost("/cgi-bin/message/mass/get?access_token=" + accessToken, new { msg_id = (string)row["MsgId"] }).GetValueExt("msg_status");
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(typeof(MsgSend), "刷新群发状态失败 " + row["MsgId"] + "：" + ex.Message);
+                    continue;
+                }
                 Db.Execute("UPDATE MsgSendHistory SET Status=@status WHERE Id=@id", new { status, id = (int)row["Id"] });
                 row["Status"] = status;
             }
@@ -151,12 +160,16 @@ namespace CydeDex.BLL
         {
             var levelIds = jobjPara.GetValueExt("LevelIds", new int[0], false);
             var tagIds = jobjPara.GetValueExt("TagIds", new int[0], false);
+            var salerIds = jobjPara.GetValueExt("SalerIds", new int[0], false);
+            var branchIds = jobjPara.GetValueExt("BranchIds", new int[0], false);
             int sex = jobjPara.GetValueExt("Sex", 0, false);
             int minPoints = jobjPara.GetValueExt("MinPoints", int.MinValue, false), maxPoints = jobjPara.GetValueExt("MaxPoints", int.MaxValue, false);
-            param = new { companyCode, levelIds, tagIds, sex, minPoints, maxPoints };
+            param = new { companyCode, levelIds, tagIds, salerIds, branchIds, sex, minPoints, maxPoints };
             return "FROM Member m WHERE m.CompanyCode=@companyCode AND IFNULL(m.OpenId,'')<>'' AND m.Points BETWEEN @minPoints AND @maxPoints"
                 + (levelIds.Length > 0 ? " AND m.LevelId IN @levelIds" : "")
                 + (tagIds.Length > 0 ? " AND m.Id IN (SELECT MemberId FROM MemberTag WHERE TagId IN @tagIds)" : "")
+                + (salerIds.Length > 0 ? " AND m.SalerId IN @salerIds" : "")
+                + (branchIds.Length > 0 ? " AND m.BranchId IN @branchIds" : "")
                 + (sex > 0 ? " AND m.Sex=@sex" : "");
         }
     }

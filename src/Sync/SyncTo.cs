@@ -106,6 +106,8 @@ namespace CydeDex.Sync
             string cc = Cc(jobjPara), orderCode = jobjPara.GetValueExt("OrderCode", "", true, true, "OrderCode不能为空"),
                 returnCode = jobjPara.GetValueExt("ReturnCode", "", true, true, "ReturnCode不能为空");
             decimal amount = jobjPara.GetValueExt<decimal>("Amount", 0, true, "Amount不能为空");
+            if (Db.Scalar<int>("SELECT COUNT(*) FROM MemberOrder WHERE CompanyCode=@cc AND OrderCode=@returnCode", new { cc, returnCode }) > 0)
+                return Result.Fail("退单已存在");
             var order = Db.First("SELECT * FROM MemberOrder WHERE CompanyCode=@cc AND OrderCode=@orderCode AND ReturnOf IS NULL", new { cc, orderCode });
             if (order == null) return Result.Fail("原订单不存在");
             var back = Db.First("SELECT COALESCE(-SUM(Amount), 0) AS Amount, COALESCE(-SUM(Points), 0) AS Points FROM MemberOrder WHERE CompanyCode=@cc AND ReturnOf=@orderCode",

@@ -27,11 +27,6 @@ namespace CydeDex.utility
             using (var conn = Open()) return conn.Query(sql, param).ToList();
         }
 
-        public static List<T> Query<T>(string sql, object param = null)
-        {
-            using (var conn = Open()) return conn.Query<T>(sql, param).ToList();
-        }
-
         public static T First<T>(string sql, object param = null)
         {
             using (var conn = Open()) return conn.QueryFirstOrDefault<T>(sql, param);

@@ -20,6 +20,7 @@ namespace CydeDex.utility
                 {
                     client.Headers[HttpRequestHeader.ContentType] = "application/octet-stream";
                     var result = JObject.Parse(System.Text.Encoding.UTF8.GetString(client.UploadData(HttpHelper.Url("ZolApi", "/upload?name=" + Uri.EscapeDataString(fileName)), bytes)));
+                    errmsg = result.GetValueExt("error");
                     return result.GetValueExt("url");
                 }
             }

@@ -29,6 +29,10 @@ public class MsgSendTests
         var list = c.Call("MsgSend/MemberSearchResult", filter)["Data"];
         Assert.Equal(1, (int)list["Total"]);
         Assert.Equal("o" + a, (string)list["List"][0]["OpenId"]);
+
+        Site.Sql("UPDATE Member SET SalerId=@p0 WHERE Id=@p1", c.User2Id, b);
+        Assert.Equal(1, (int)c.Call("MsgSend/MemberSearch", new { SalerIds = new[] { c.User2Id }, BranchIds = new[] { c.BranchId } })["Data"]);
+        Assert.Equal(0, (int)c.Call("MsgSend/MemberSearchResult", new { BranchIds = new[] { -1 } })["Data"]["Total"]);
     }
 
     [Fact]
@@ -39,7 +43,10 @@ public class MsgSendTests
         var msgId = (string)c.Call("MsgSend/SendWxMsg", new { MediaId = media, OpenIds = new[] { "o1", "o2" } })["Data"];
         Assert.Equal("SENDING", (string)Site.Sql("SELECT Status FROM MsgSendHistory WHERE CompanyCode=@p0 AND MsgId=@p1 AND MediaId=@p2 AND Total=2", c.Code, msgId, media));
 
-        var row = c.Call("MsgSend/WxMsgSendHistory")["Data"]["List"][0];
+        Site.Sql("INSERT INTO MsgSendHistory(CompanyCode,MediaId,MsgId,Total,Status) VALUES(@p0,@p1,'999',1,'SENDING')", c.Code, media);
+        var list = c.Call("MsgSend/WxMsgSendHistory")["Data"]["List"];
+        Assert.Equal("999 SENDING", $"{list[0]["MsgId"]} {list[0]["Status"]}");
+        var row = list[1];
         Assert.Equal(msgId, (string)row["MsgId"]);
         Assert.Equal("SEND_SUCCESS", (string)row["Status"]);
         Assert.Equal("SEND_SUCCESS", (string)Site.Sql("SELECT Status FROM MsgSendHistory WHERE MsgId=@p0", msgId));

@@ -101,6 +101,19 @@ public class RightsTests
     }
 
     [Fact]
+    public void BranchUser_OtherBranchMember_IsRefused()
+    {
+        var c = new Company(accessControl: 1);
+        int bag = NewBag(c), m = c.Member();
+        Site.Sql("UPDATE Member SET BranchId=(SELECT LAST_INSERT_ID()) WHERE Id=@p1", Site.Int("INSERT INTO Branch(CompanyCode,BranchName) VALUES(@p0,'分店');SELECT LAST_INSERT_ID()", c.Code), m);
+        foreach (var (action, body) in new (string, object)[] { ("RightsBagBuy", new { token = c.Token2, MemberId = m, BagId = bag }),
+            ("MyRightsBag", new { token = c.Token2, MemberId = m }), ("PointsAdjust", new { token = c.Token2, MemberId = m, Points = 5 }) })
+            Assert.Equal("会员不存在", (string)c.Call(R + action, body)["Message"]);
+        Assert.Equal(0, Site.Int("SELECT COUNT(*) FROM MemberRightsBag WHERE MemberId=@p0", m) + Site.Int("SELECT Points FROM Member WHERE Id=@p0", m));
+        Assert.Equal(5, (int)c.Call(R + "PointsAdjust", new { MemberId = m, Points = 5 })["Data"]);
+    }
+
+    [Fact]
     public void Points_BelowZero_IsRefused()
     {
         var c = new Company();

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 using Xunit;
 
 namespace CydeDex.WebAPI.Tests;
@@ -38,6 +39,7 @@ public class SyncTests
 
         var back = new { CompanyCode = c.Code, OrderCode = "SO1", ReturnCode = "RO1", Amount = 125 };
         Assert.Equal(-15, (int)Site.Post("Sync/MemberOrderReturnFromPSI", back)["Data"]["Points"]);
+        Assert.Equal("退单已存在", (string)Site.Post("Sync/MemberOrderReturnFromPSI", back)["Message"]);
         Assert.Equal(0, (int)Site.Post("Sync/MemberOrderReturnFromPSI", back with { ReturnCode = "RO2", Amount = 126 })["ResponseID"]);
         Assert.Equal("15 125.00", (string)Site.Sql("SELECT CONCAT_WS(' ',Points,TotalAmount) FROM Member WHERE Id=@p0", m));
         Assert.Equal("30,-15", (string)Site.Sql("SELECT GROUP_CONCAT(Points ORDER BY Id) FROM PointsHistory WHERE MemberId=@p0", m));
@@ -91,12 +93,14 @@ public class SyncTests
         var note = new Dictionary<string, object> { ["out_trade_no"] = code, ["result_code"] = "SUCCESS", ["total_fee"] = 9900, ["transaction_id"] = "4200" };
         string sign = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(string.Join("&", note.OrderBy(f => f.Key, StringComparer.Ordinal).Select(f => $"{f.Key}={f.Value}")) + "&key=" + Company.PayKey)));
         note["sign"] = "X" + sign[1..];
-        Assert.Equal(0, (int)Site.Post("Sync/WechatPayNotify", note)["ResponseID"]);
+        JsonNode Notify() => Site.Send(new HttpRequestMessage(HttpMethod.Post, "Sync/WechatPayNotify")
+        { Content = new StringContent(new XElement("xml", note.Select(f => new XElement(f.Key, new XCData(f.Value.ToString())))).ToString(), Encoding.UTF8, "text/xml") });
+        Assert.Equal("签名错误", (string)Notify()["Message"]);
         Assert.Equal(0, Issued());
 
         note["sign"] = sign;
-        Assert.Equal(1, (int)Site.Post("Sync/WechatPayNotify", note)["ResponseID"]);
-        Assert.Equal(1, (int)Site.Post("Sync/WechatPayNotify", note)["ResponseID"]);
+        Assert.Equal(1, (int)Notify()["ResponseID"]);
+        Assert.Equal(1, (int)Notify()["ResponseID"]);
         Assert.Equal("1 4200", (string)Site.Sql("SELECT CONCAT_WS(' ',State,TransactionId) FROM PayOrder WHERE OrderCode=@p0", code));
         Assert.Equal(3, Issued());
     }

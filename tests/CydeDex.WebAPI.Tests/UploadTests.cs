@@ -18,8 +18,14 @@ public class UploadTests
     static byte[] Get(string url) => Site.Http.GetByteArrayAsync(new Uri(new Uri("http://127.0.0.1:8080"), url)).Result;
 
     [Fact]
-    public void UploadImage_TwoFilesGiveTwoImageSpaceUrls()
+    public void UploadImage_TwoFilesGiveTwoImageSpaceUrls_AnEmptyOneLogsTheImageSpaceError()
     {
+        string log = Path.Combine(AppContext.BaseDirectory, "../../../../../src/logs/error.log");
+        int Logged() => File.Exists(log) ? File.ReadAllText(log).Split("上传图片到zol 出现错误:empty file").Length : 0;
+        int before = Logged();
+        Upload("UploadImage", new Company().Token, ("e.png", Array.Empty<byte>()));
+        Assert.Equal(Math.Max(before, 1) + 1, Logged());
+
         var second = Png.Append((byte)7).ToArray();
         var urls = Upload("UploadImage", new Company().Token, ("a.png", Png), ("b.png", second))["Data"].AsArray();
         Assert.Equal(2, urls.Count);
