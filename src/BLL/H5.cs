@@ -234,7 +234,7 @@ namespace CydeDex.BLL
             string url = jobjPara.GetValueExt("Url", "", true, true, "Url不能为空");
             string appId = Db.Scalar<string>("SELECT AppId FROM Company WHERE CompanyCode=@CompanyCode", new { member.CompanyCode });
             string ticket = SyncFrom.WxGet("/cgi-bin/ticket/getticket?access_token=" + SyncFrom.GetAccessToken(member.CompanyCode) + "&type=jsapi").GetValueExt("ticket");
-            string timestamp = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
+            string timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
             string nonceStr = Guid.NewGuid().ToString("N").Substring(0, 16);
             string signature = SyncFrom.Sha1("jsapi_ticket=" + ticket + "&noncestr=" + nonceStr + "&timestamp=" + timestamp + "&url=" + url);
             return Result.Ok(new { appId, timestamp, nonceStr, signature });

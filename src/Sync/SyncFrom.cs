@@ -90,7 +90,7 @@ namespace CydeDex.Sync
         public static string GetImToken(string userId, string name, string portraitUri)
         {
             string nonce = new Random().Next(100000, 999999).ToString();
-            string timestamp = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
+            string timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
             string signature = Sha1(ConfigurationManager.AppSettings["ImAppSecret"] + nonce + timestamp);
             var headers = new Dictionary<string, string> { { "App-Key", ConfigurationManager.AppSettings["ImAppKey"] }, { "Nonce", nonce }, { "Timestamp", timestamp }, { "Signature", signature } };
             string body = "userId=" + Uri.EscapeDataString(userId) + "&name=" + Uri.EscapeDataString(name ?? "") + "&portraitUri=" + Uri.EscapeDataString(portraitUri ?? "");

@@ -21,6 +21,11 @@ namespace CydeDex.Sync
             return jobjPara.GetValueExt("CompanyCode", "", true, true, "CompanyCode不能为空");
         }
 
+        private static bool OrderExists(string cc, string orderCode)
+        {
+            return Db.Scalar<int>("SELECT COUNT(*) FROM MemberOrder WHERE CompanyCode=@cc AND OrderCode=@orderCode", new { cc, orderCode }) > 0;
+        }
+
         private static dynamic FindMember(string cc, JObject jobjPara)
         {
             string cardNo = jobjPara.GetValueExt("CardNo"), phone = jobjPara.GetValueExt("Phone");
@@ -82,8 +87,7 @@ namespace CydeDex.Sync
             string cc = Cc(jobjPara), cardNo = jobjPara.GetValueExt("CardNo", "", true, true, "CardNo不能为空"),
                 orderCode = jobjPara.GetValueExt("OrderCode", "", true, true, "OrderCode不能为空");
             decimal amount = jobjPara.GetValueExt<decimal>("Amount", 0, true, "Amount不能为空");
-            if (Db.Scalar<int>("SELECT COUNT(*) FROM MemberOrder WHERE CompanyCode=@cc AND OrderCode=@orderCode", new { cc, orderCode }) > 0)
-                return Result.Fail("订单已存在");
+            if (OrderExists(cc, orderCode)) return Result.Fail("订单已存在");
             int? memberId = Db.Scalar<int?>("SELECT Id FROM Member WHERE CompanyCode=@cc AND CardNo=@cardNo", new { cc, cardNo });
             if (memberId == null) return Result.Fail("会员卡号不存在");
             int points = Db.Query("SELECT Amount, Points FROM PointRule WHERE CompanyCode=@cc AND Amount>0", new { cc })
@@ -106,8 +110,7 @@ namespace CydeDex.Sync
             string cc = Cc(jobjPara), orderCode = jobjPara.GetValueExt("OrderCode", "", true, true, "OrderCode不能为空"),
                 returnCode = jobjPara.GetValueExt("ReturnCode", "", true, true, "ReturnCode不能为空");
             decimal amount = jobjPara.GetValueExt<decimal>("Amount", 0, true, "Amount不能为空");
-            if (Db.Scalar<int>("SELECT COUNT(*) FROM MemberOrder WHERE CompanyCode=@cc AND OrderCode=@returnCode", new { cc, returnCode }) > 0)
-                return Result.Fail("退单已存在");
+            if (OrderExists(cc, returnCode)) return Result.Fail("退单已存在");
             var order = Db.First("SELECT * FROM MemberOrder WHERE CompanyCode=@cc AND OrderCode=@orderCode AND ReturnOf IS NULL", new { cc, orderCode });
             if (order == null) return Result.Fail("原订单不存在");
             var back = Db.First("SELECT COALESCE(-SUM(Amount), 0) AS Amount, COALESCE(-SUM(Points), 0) AS Points FROM MemberOrder WHERE CompanyCode=@cc AND ReturnOf=@orderCode",
