@@ -31,8 +31,6 @@ namespace CydeDex.WebAPI
 
             HttpResponseMessage result = new HttpResponseMessage { Content = new StringContent(str, Encoding.GetEncoding("UTF-8"), "application/json") };
 
-            result.Headers.Add("Access-Control-Allow-Origin", "*");
-
             return result;
         }
 

@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using CydeDex.WebAPI.Common;
@@ -13,8 +14,8 @@ namespace CydeDex.WebAPI
             // Web API 路由
             config.MapHttpAttributeRoutes();
 
-            //针对跨域全局配置
-            config.EnableCors(new EnableCorsAttribute("*", "*", "*") { SupportsCredentials = true });
+            //针对跨域全局配置，带凭据只允许配置中的来源
+            config.EnableCors(new EnableCorsAttribute(ConfigurationManager.AppSettings["CorsOrigins"], "*", "*") { SupportsCredentials = true });
 
             //注册全局token验证
             config.Filters.Add(new MyTokenFilter());

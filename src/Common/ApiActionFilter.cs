@@ -62,7 +62,7 @@ namespace CydeDex.WebAPI.Common
 
 
             string token = string.Empty;
-            if (ActionArguments.ContainsKey("jobjPara"))
+            if (ActionArguments.ContainsKey("jobjPara") && ActionArguments["jobjPara"] != null)
             {
                 parentJson = ActionArguments["jobjPara"].ToString();
                 var jobj = JObject.Parse(parentJson);
@@ -81,7 +81,7 @@ namespace CydeDex.WebAPI.Common
                 if (apiurl.ToString().Contains("UploadImage") || apiurl.ToString().Contains("UploadExcel") || apiurl.ToString().Contains("UploadMpImage") || apiurl.ToString().Contains("UploadMpMaterial"))
                 {
                     //上传图片上传文件不需写记录
-                    parentJson = "";
+                    parentJson = requestDataStr = "";
                 }
                 var ip = Commons.GetIp;
                 Task.Run(() =>

@@ -69,6 +69,7 @@ namespace CydeDex.WebAPI.Controllers
 
                 fs.Read(byteArr, 0, byteArr.Length);
                 fs.Close();
+                File.Delete(localfilename);
                 #endregion
 
                 //上传到zol图片空间上 返回上传后的url
@@ -176,7 +177,7 @@ namespace CydeDex.WebAPI.Controllers
             }
 
 
-            var imagesList = netImageStr.Split(',').Where(i => !string.IsNullOrEmpty(i));
+            var imagesList = (netImageStr ?? "").Split(',').Where(i => !string.IsNullOrEmpty(i));
             var resultList = new List<object>();
 
             using (var client = new ImageDownloader(new HttpClientHandler { AllowAutoRedirect = false }))
@@ -188,11 +189,11 @@ namespace CydeDex.WebAPI.Controllers
                     {
                         var fname = Guid.NewGuid().ToString("N") + ".jpg";
                         //当你拿到一个图片stream时读取图像
-                        var stream = await GetImageStreamAsync(client, imageSrc);
-
-                        Image image = Image.FromStream(stream);
-
-                        image.Save(Path.Combine(path, fname));
+                        using (var stream = await GetImageStreamAsync(client, imageSrc))
+                        using (Image image = Image.FromStream(stream))
+                        {
+                            image.Save(Path.Combine(path, fname));
+                        }
 
                         var resJson = msg.AddMpImage(token, path + fname, "/u/" + fname);
                         var resJsonData = JsonConvert.DeserializeObject<ResultMessage>(resJson).Data;
@@ -201,7 +202,7 @@ namespace CydeDex.WebAPI.Controllers
                     }
                     catch (Exception e)
                     {
-
+                        Log.Error(typeof(UploadFileController), e);
                     }
                 }
             }
@@ -301,11 +302,11 @@ namespace CydeDex.WebAPI.Controllers
                 using (var client = new ImageDownloader(new HttpClientHandler { AllowAutoRedirect = false }))
                 {
                     //当你拿到一个图片stream时读取图像
-                    var stream = await GetImageStreamAsync(client, netImage);
-
-                    Image image = Image.FromStream(stream);
-
-                    image.Save(Path.Combine(path, fname));
+                    using (var stream = await GetImageStreamAsync(client, netImage))
+                    using (Image image = Image.FromStream(stream))
+                    {
+                        image.Save(Path.Combine(path, fname));
+                    }
                 }
 
             }
@@ -349,11 +350,15 @@ namespace CydeDex.WebAPI.Controllers
             }
             for (int i = 0; i <= 50; i++)
             {
-                if ((uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) || !await IsPublicHostAsync(uri.DnsSafeHost))
+                IPAddress address = null;
+                if ((uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) || (address = await GetPublicAddressAsync(uri.DnsSafeHost)) == null)
                 {
                     throw new HttpRequestException("图片地址不正确");
                 }
-                var response = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead);
+                //连接检查过的地址，Host 仍为原域名
+                var request = new HttpRequestMessage(HttpMethod.Get, new UriBuilder(uri) { Host = address.ToString() }.Uri);
+                request.Headers.Host = uri.Authority;
+                var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
                 int status = (int)response.StatusCode;
                 if (status >= 300 && status < 400 && response.Headers.Location != null)
                 {
@@ -367,7 +372,7 @@ namespace CydeDex.WebAPI.Controllers
             throw new HttpRequestException("图片地址重定向次数过多");
         }
 
-        private static async Task<bool> IsPublicHostAsync(string host)
+        private static async Task<IPAddress> GetPublicAddressAsync(string host)
         {
             IPAddress[] addresses;
             try
@@ -376,9 +381,9 @@ namespace CydeDex.WebAPI.Controllers
             }
             catch (SocketException)
             {
-                return false;
+                return null;
             }
-            return addresses.Length > 0 && addresses.All(IsPublicAddress);
+            return addresses.Length > 0 && addresses.All(IsPublicAddress) ? addresses[0] : null;
         }
 
         private static bool IsPublicAddress(IPAddress address)

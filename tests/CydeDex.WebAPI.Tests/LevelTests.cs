@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Xunit;
 
 namespace CydeDex.WebAPI.Tests;
@@ -46,5 +47,19 @@ public class LevelTests
         for (int i = 0; i < 50 && Site.Int("SELECT COUNT(*) FROM SysLog WHERE Token=@p0", c.Token) == 0; i++) Thread.Sleep(100);
         Assert.Contains("MemberLevelList", (string)Site.Sql("SELECT ApiUrl FROM SysLog WHERE Token=@p0", c.Token));
         Assert.Contains(c.Token, (string)Site.Sql("SELECT Para FROM SysLog WHERE Token=@p0", c.Token));
+    }
+
+    [Fact]
+    public void CrossOrigin_OnlyTheConfiguredOriginIsAllowed_Once()
+    {
+        var c = new Company();
+        string[] AllowedOrigin(string origin)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, "MemCenter/MemberLevelList") { Content = JsonContent.Create(new { token = c.Token }) };
+            request.Headers.Add("Origin", origin);
+            return Site.Http.Send(request).Headers.TryGetValues("Access-Control-Allow-Origin", out var v) ? v.ToArray() : [];
+        }
+        Assert.Equal(new[] { "http://127.0.0.1:8080" }, AllowedOrigin("http://127.0.0.1:8080"));
+        Assert.Empty(AllowedOrigin("http://elsewhere.example"));
     }
 }

@@ -22,7 +22,7 @@ public class UploadTests
     {
         string log = Path.Combine(AppContext.BaseDirectory, "../../../../../src/logs/error.log");
         int Logged() => File.Exists(log) ? File.ReadAllText(log).Split("上传图片到zol 出现错误:empty file").Length : 0;
-        int before = Logged();
+        int before = Logged(), lastSysLog = Site.Int("SELECT IFNULL(MAX(Id),0) FROM SysLog");
         Upload("UploadImage", new Company().Token, ("e.png", Array.Empty<byte>()));
         Assert.Equal(Math.Max(before, 1) + 1, Logged());
 
@@ -32,6 +32,10 @@ public class UploadTests
         Assert.StartsWith("http://127.0.0.1:8099/zol/file/", (string)urls[0]);
         Assert.Equal(Png, Get((string)urls[0]));
         Assert.Equal(second, Get((string)urls[1]));
+
+        const string uploadLogs = "FROM SysLog WHERE Id>@p0 AND ApiUrl LIKE '%/UploadImage'";
+        for (int i = 0; i < 50 && Site.Int("SELECT COUNT(*) " + uploadLogs, lastSysLog) < 2; i++) Thread.Sleep(100);
+        Assert.Equal("", (string)Site.Sql("SELECT GROUP_CONCAT(Para SEPARATOR '') " + uploadLogs, lastSysLog));
     }
 
     [Fact]
