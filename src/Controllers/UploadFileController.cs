@@ -20,7 +20,6 @@ using System.Web.Http;
 using System.Web.Http.Description;
 
 using System.Drawing;
-using ImageDownloader = System.Net.Http.HttpClient;
 
 namespace CydeDex.WebAPI.Controllers
 {
@@ -180,7 +179,7 @@ namespace CydeDex.WebAPI.Controllers
             var imagesList = (netImageStr ?? "").Split(',').Where(i => !string.IsNullOrEmpty(i));
             var resultList = new List<object>();
 
-            using (var client = new ImageDownloader(new HttpClientHandler { AllowAutoRedirect = false }))
+            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
             {
                 MsgSend msg = new MsgSend();
                 foreach (var imageSrc in imagesList)
@@ -299,7 +298,7 @@ namespace CydeDex.WebAPI.Controllers
             if (!string.IsNullOrEmpty(netImage))
             {
                 //来源互联网图片
-                using (var client = new ImageDownloader(new HttpClientHandler { AllowAutoRedirect = false }))
+                using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
                 {
                     //当你拿到一个图片stream时读取图像
                     using (var stream = await GetImageStreamAsync(client, netImage))
