@@ -41,7 +41,7 @@ namespace CydeDex.WebAPI
         {
             if (this._timer == null)
             {
-                this._timer = new System.Timers.Timer((double)this._interval);
+                this._timer = new System.Timers.Timer(this._interval);
                 this._timer.Elapsed += new System.Timers.ElapsedEventHandler(_timer_Elapsed);
                 this._timer.Enabled = true;
                 this._timer.Start();

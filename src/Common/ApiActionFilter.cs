@@ -53,7 +53,7 @@ namespace CydeDex.WebAPI.Common
                 stream.Position = 0;
                 using (StreamReader streamReader = new StreamReader(stream, System.Text.Encoding.UTF8))
                 {
-                    requestDataStr = streamReader.ReadToEnd().ToString();
+                    requestDataStr = streamReader.ReadToEnd();
                 }
             }
 
@@ -75,7 +75,7 @@ namespace CydeDex.WebAPI.Common
             var response = actionExecutedContext.Response;
             if (response != null)
             {
-                responseDataStr = response.Content.ReadAsStringAsync().Result.ToString();
+                responseDataStr = response.Content.ReadAsStringAsync().Result;
 
                 var apiurl = actionExecutedContext.Request.RequestUri;
                 if (apiurl.ToString().Contains("UploadImage") || apiurl.ToString().Contains("UploadExcel") || apiurl.ToString().Contains("UploadMpImage") || apiurl.ToString().Contains("UploadMpMaterial"))

@@ -37,7 +37,7 @@ namespace CydeDex.WebAPI.Controllers
                 // toJson, carrying the TokenInvalid status and its enum text. Clients must
                 // therefore read the status inside the payload rather than rely on an HTTP error
                 // code.
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             // A fresh Member object is built for each request, so no state from this instance
             // outlives the call.
@@ -59,7 +59,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The company again comes from the token, so the update is scoped to the caller's
@@ -79,7 +79,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Deletion is scoped by the CompanyCode taken from the token.
@@ -102,7 +102,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The rule is stored under the company from the token, not one named in the body.
@@ -121,7 +121,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Scoped by the token's CompanyCode, like the other points rule actions.
@@ -140,7 +140,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The company that limits the delete comes from the token.
@@ -162,7 +162,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The whole user object is passed here, not just CompanyCode, so the dashboard figures
@@ -182,7 +182,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The chart series also receive the full user object, as the header figures do.
@@ -201,7 +201,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Only the company is passed; the body is not forwarded, so request fields besides the
@@ -221,7 +221,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Settings are written for the token's company.
@@ -241,7 +241,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Reads the settings of the token's company.
@@ -260,7 +260,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The update is scoped by the company from the token.
@@ -280,7 +280,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The list is filtered by the token's company. Paging and search fields, if any,
@@ -301,7 +301,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Levels are listed for the token's company only.
@@ -321,7 +321,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The full user object is passed so the new member can be tied to more than the
@@ -343,7 +343,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The full user object is passed, as in MemberAdd.
@@ -364,7 +364,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Tags come from the token's company. The body is forwarded for any filters.
@@ -383,7 +383,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The full user object goes through, unlike MemberAllTags, which passes only the
@@ -403,7 +403,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The import takes the full user object and the whole body. The import data therefore
@@ -423,7 +423,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The export is limited to the token's company.
@@ -443,7 +443,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Only the user is passed; the body is not forwarded, so the sales staff list depends
@@ -464,7 +464,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Assigning support staff gets the full user object along with the body.
@@ -486,7 +486,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Gifts are listed for the token's company.
@@ -506,7 +506,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Redeeming points gets the full user object, so the exchange can draw on more than
@@ -529,7 +529,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Member detail takes the full user object and the body, which carries the member to
@@ -550,7 +550,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Consumption history is read with the full user object.
@@ -570,7 +570,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Points detail is read with the full user object.
@@ -590,7 +590,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Only saved chat records are listed, according to this action's summary. The full
@@ -610,7 +610,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The user resolved above gates access but is not passed on.
@@ -633,7 +633,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The tag list takes the full user object.
@@ -653,7 +653,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // New tags are created under the token's company.
@@ -673,7 +673,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // The tag update is scoped by the token's company.
@@ -693,7 +693,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Only the body is forwarded; the resolved user is used for the token check alone.
@@ -714,7 +714,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Lists the members carrying a tag, passing the full user object.
@@ -735,7 +735,7 @@ namespace CydeDex.WebAPI.Controllers
             var userinfo = TokenManage.GetUser(sToken);
             if (userinfo == null)
             {
-                return Commons.ShowMessage(StatusEnum.TokenInvalid, ((StatusEnum)StatusEnum.TokenInvalid).GetEnumText()).toJson();
+                return Commons.ShowMessage(StatusEnum.TokenInvalid, StatusEnum.TokenInvalid.GetEnumText()).toJson();
             }
             Member bll = new Member();
             // Sets tags by id with the full user object, next to MemberSetTags, which takes the

@@ -113,7 +113,7 @@ namespace CydeDex.WebAPI.Controllers
                 var provider = new MultipartFormDataStreamProvider(path);
                 //保存部分
                 var bodyparts = await Request.Content.ReadAsMultipartAsync(provider);
-                var file = ((MultipartFileStreamProvider)bodyparts).FileData[0];
+                var file = bodyparts.FileData[0];
                 Random rd = new Random();
                 StringBuilder serial = new StringBuilder();
                 serial.Append(DateTime.Now.ToString("yyyyMMddHHmm"));
@@ -241,7 +241,7 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             var bodyparts = await Request.Content.ReadAsMultipartAsync(provider);
-            var file = ((MultipartFileStreamProvider)bodyparts).FileData[0];
+            var file = bodyparts.FileData[0];
 
             var fileheadname = file.Headers.ContentDisposition.FileName;
             string localfilename = file.LocalFileName;
@@ -319,7 +319,7 @@ namespace CydeDex.WebAPI.Controllers
                 var provider = new MultipartFormDataStreamProvider(path);
 
                 var bodyparts = await Request.Content.ReadAsMultipartAsync(provider);
-                var file = ((MultipartFileStreamProvider)bodyparts).FileData[0];
+                var file = bodyparts.FileData[0];
 
                 fileheadname = file.Headers.ContentDisposition.FileName;
                 localfilename = file.LocalFileName;
