@@ -639,8 +639,8 @@ namespace CydeDex.WebAPI.Controllers
                 };
                 return result.toJson();
             }
-            string h5UserkKey = redisKey + key;
-            MemberInfo h5User = RedisForH5User.GetH5UserFromRedis(h5UserkKey);
+            string h5UserKey = redisKey + key;
+            MemberInfo h5User = RedisForH5User.GetH5UserFromRedis(h5UserKey);
 
             H5 h5 = new H5(h5User);
             string jsonStr = h5.GetAppId(jobjPara);
@@ -710,11 +710,11 @@ namespace CydeDex.WebAPI.Controllers
                 return null;
             }
 
-            string h5UserkKey = redisKey + sessionKey;
+            string h5UserKey = redisKey + sessionKey;
 
-            key = h5UserkKey;
+            key = h5UserKey;
 
-            MemberInfo member = RedisForH5User.GetH5UserFromRedis(h5UserkKey);
+            MemberInfo member = RedisForH5User.GetH5UserFromRedis(h5UserKey);
             string companyCode = HttpContext.Current.Request.Headers.Get("companyCode");
             if ( member == null || !member.CompanyCode.Equals(companyCode) )
             {

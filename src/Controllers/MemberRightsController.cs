@@ -32,8 +32,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.RightsBagAdd(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.RightsBagAdd(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 修改权益
@@ -51,8 +51,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.RightsBagUpdate(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.RightsBagUpdate(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 删除权益
@@ -70,8 +70,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.RightsBagDelete(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.RightsBagDelete(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 权益列表
@@ -89,8 +89,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.RightsBagList(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.RightsBagList(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 权益详情
@@ -108,8 +108,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.RightsBagView(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.RightsBagView(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 获取所有的权益包（未一级筛选，供权益选择使用）
@@ -127,8 +127,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.GetAllServices(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.GetAllServices(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 获取我的权益
@@ -146,8 +146,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.MyRightsBag(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.MyRightsBag(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 获取优惠券的详细使用记录
@@ -165,8 +165,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.VoucherUseRecord(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.VoucherUseRecord(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 会员权益兑换
@@ -184,8 +184,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.RightExchange(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.RightExchange(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 权益兑换记录
@@ -203,8 +203,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.RightExchangeRecord(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.RightExchangeRecord(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 打印兑换小票
@@ -222,8 +222,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.PrintRightExchangeRecord(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.PrintRightExchangeRecord(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 商品兑换明细查看
@@ -241,8 +241,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.GetRetailOrderDetail(jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.GetRetailOrderDetail(jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 积分扣减
@@ -260,8 +260,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.PointsAdjust(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.PointsAdjust(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 获取会员的权益包信息（根据会员）
@@ -279,8 +279,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.UserRightsBagList(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.UserRightsBagList(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         /// <summary>
         /// 获取会员的权益包信息 导出excel
@@ -298,8 +298,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.UserRightsBagListExcel(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.UserRightsBagListExcel(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         #region 若点权益
 
@@ -320,8 +320,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.CreateQRCode(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.CreateQRCode(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         #endregion
 
@@ -342,8 +342,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.CreateWechatPayCouponQRCode(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.CreateWechatPayCouponQRCode(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         #endregion
 
@@ -364,8 +364,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.ExchangeDetailList(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.ExchangeDetailList(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         #endregion
 
@@ -385,8 +385,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.ExchangeDetailListExport(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.ExchangeDetailListExport(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
 
         /// <summary>
@@ -405,8 +405,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.RightExchangePushAgainErpOrder(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.RightExchangePushAgainErpOrder(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         #endregion
         #region 权益购买
@@ -426,8 +426,8 @@ namespace CydeDex.WebAPI.Controllers
             }
 
             MemberRights ob = new MemberRights();
-            string err = ob.RightsBagBuy(oUserToken, jobjPara);
-            return HttpResponseExtension.toJson(err);
+            string jsonStr = ob.RightsBagBuy(oUserToken, jobjPara);
+            return HttpResponseExtension.toJson(jsonStr);
         }
         #endregion
     }

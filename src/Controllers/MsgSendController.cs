@@ -24,8 +24,8 @@ namespace CydeDex.WebAPI.Controllers
                 return Commons.ShowMessage(StatusEnum.Failed, StatusEnum.Failed.GetEnumText()).toJson();
 
             BLL.MsgSend msgSend = new BLL.MsgSend();
-            string counter = msgSend.SearchCondition(userInfo);
-            return counter.toJson();
+            string jsonStr = msgSend.SearchCondition(userInfo);
+            return jsonStr.toJson();
         }
 
         /// <summary>
@@ -41,8 +41,8 @@ namespace CydeDex.WebAPI.Controllers
                 return Commons.ShowMessage(StatusEnum.Failed, StatusEnum.Failed.GetEnumText()).toJson();
 
             BLL.MsgSend msgSend = new BLL.MsgSend();
-            string counter = msgSend.MemberSearch(userInfo.CompanyCode, jobjPara);
-            return counter.toJson();
+            string jsonStr = msgSend.MemberSearch(userInfo.CompanyCode, jobjPara);
+            return jsonStr.toJson();
         }
 
         /// <summary>
@@ -61,8 +61,8 @@ namespace CydeDex.WebAPI.Controllers
             else
             {
                 BLL.MsgSend msgSend = new BLL.MsgSend();
-                string counter = msgSend.MemberSearchResult(userInfo.CompanyCode, jobjPara);
-                return counter.toJson();
+                string jsonStr = msgSend.MemberSearchResult(userInfo.CompanyCode, jobjPara);
+                return jsonStr.toJson();
             }
         }
 

@@ -17,8 +17,8 @@ namespace CydeDex.WebAPI.Controllers
         [HttpPost]
         public System.Net.Http.HttpResponseMessage MemberInfoFromPSI([FromBody] JObject jobjPara)
         {
-            var ds = CydeDex.Sync.SyncTo.MemberInfoFromPSI(jobjPara, 0);
-            return ds.toJson();
+            var result = CydeDex.Sync.SyncTo.MemberInfoFromPSI(jobjPara, 0);
+            return result.toJson();
         }
 
         /// <summary>
